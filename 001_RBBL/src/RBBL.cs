@@ -117,55 +117,72 @@ namespace RBBL
                                 }
                                 // This inner loop consumes every remaining line as a transaction
                                 // row. A line whose first field isn't a date is ignored without an
-                                // error.
+                                // error, and a line that fails is counted and reading goes on.
                                 while (!parser.EndOfData)
                                 {
-                                    fields = parser.ReadFields();
-                                    if (DateTime.TryParseExact(fields[0].Trim(), dateFormats, CultureInfo.CurrentUICulture, DateTimeStyles.None, out transDate))
+                                    try
                                     {
-                                        // The counter goes up before the amount is checked, so
-                                        // zero-amount or failing rows still use up a number on
-                                        // that date.
-                                        if (!existingFITIDs.TryGetValue(transDate, out _))
+                                        fields = parser.ReadFields();
+                                        if (DateTime.TryParseExact(fields[0].Trim(), dateFormats, CultureInfo.CurrentUICulture, DateTimeStyles.None, out transDate))
                                         {
-                                            existingFITIDs.Add(transDate, 1);
+                                            // The counter goes up before the amount is checked, so
+                                            // zero-amount or failing rows still use up a number on
+                                            // that date.
+                                            if (!existingFITIDs.TryGetValue(transDate, out _))
+                                            {
+                                                existingFITIDs.Add(transDate, 1);
+                                            }
+                                            else
+                                            {
+                                                existingFITIDs[transDate]++;
+                                            }
+                                            if (readBalance && decimal.TryParse(fields[4].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture, out balAmount))
+                                            {
+                                                readBalance = false;
+                                            }
+                                            row = table.NewRow();
+                                            row["Account"] = defAccount;
+                                            row["Date"] = transDate;
+                                            // An example of the format: the third row dated 15/3/2024
+                                            // gets "FITID20240315003". The three-digit padding keeps
+                                            // string order equal to numeric order up to 999 rows per
+                                            // day.
+                                            row["FITID"] = string.Format("FITID{0}{1:D3}", Strings.Format(transDate, "yyyyMMdd"), existingFITIDs[transDate]);
+                                            row["Memo"] = fields[1].Trim();
+                                            // Column 2 is used when it has a value. Otherwise column 3
+                                            // supplies the amount. Both are parsed with invariant
+                                            // culture and currency style, so symbols and parentheses
+                                            // are accepted.
+                                            if (string.IsNullOrEmpty(fields[2].Trim()))
+                                            {
+                                                row["Amount"] = decimal.Parse(fields[3].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture);
+                                            }
+                                            else
+                                            {
+                                                row["Amount"] = decimal.Parse(fields[2].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture);
+                                            }
+                                            // Positive amounts are credits. Everything else is a
+                                            // debit, although zero rows are dropped on the next line.
+                                            row["TRNTYPE"] = decimal.Compare(Conversions.ToDecimal(row["Amount"]), 0m) > 0 ? "CREDIT" : "DEBIT";
+                                            if (decimal.Compare(Conversions.ToDecimal(row["Amount"]), 0m) != 0)
+                                            {
+                                                table.Rows.Add(row);
+                                            }
+                                        }
+                                    }
+                                    catch (Exception exception)
+                                    {
+                                        ProjectData.SetProjectError(exception);
+                                        Exception ex = exception;
+                                        if (errors.ContainsKey(ex.Message))
+                                        {
+                                            errors[ex.Message]++;
                                         }
                                         else
                                         {
-                                            existingFITIDs[transDate]++;
+                                            errors.Add(ex.Message, 1);
                                         }
-                                        if (readBalance && decimal.TryParse(fields[4].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture, out balAmount))
-                                        {
-                                            readBalance = false;
-                                        }
-                                        row = table.NewRow();
-                                        row["Account"] = defAccount;
-                                        row["Date"] = transDate;
-                                        // An example of the format: the third row dated 15/3/2024
-                                        // gets "FITID20240315003". The three-digit padding keeps
-                                        // string order equal to numeric order up to 999 rows per
-                                        // day.
-                                        row["FITID"] = string.Format("FITID{0}{1:D3}", Strings.Format(transDate, "yyyyMMdd"), existingFITIDs[transDate]);
-                                        row["Memo"] = fields[1].Trim();
-                                        // Column 2 is used when it has a value. Otherwise column 3
-                                        // supplies the amount. Both are parsed with invariant
-                                        // culture and currency style, so symbols and parentheses
-                                        // are accepted.
-                                        if (string.IsNullOrEmpty(fields[2].Trim()))
-                                        {
-                                            row["Amount"] = decimal.Parse(fields[3].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture);
-                                        }
-                                        else
-                                        {
-                                            row["Amount"] = decimal.Parse(fields[2].Trim(), NumberStyles.Currency, CultureInfo.InvariantCulture);
-                                        }
-                                        // Positive amounts are credits. Everything else is a
-                                        // debit, although zero rows are dropped on the next line.
-                                        row["TRNTYPE"] = decimal.Compare(Conversions.ToDecimal(row["Amount"]), 0m) > 0 ? "CREDIT" : "DEBIT";
-                                        if (decimal.Compare(Conversions.ToDecimal(row["Amount"]), 0m) != 0)
-                                        {
-                                            table.Rows.Add(row);
-                                        }
+                                        ProjectData.ClearProjectError();
                                     }
                                 }
                             }

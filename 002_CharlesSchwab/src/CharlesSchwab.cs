@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 namespace CharlesSchwab
 {
-    public class CharlesSchwab: IBasicInterface
+    public class CharlesSchwab: RBBL.IBasicInterface
     {
         public Dictionary<string, object> LoadFile(Dictionary<string, object> args)
         {
