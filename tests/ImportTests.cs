@@ -55,13 +55,14 @@ namespace ImportPlugins.Tests
         }
 
         [Theory]
-        [InlineData(".csv")]
-        [InlineData(".xlsx")]
-        public void RbblStatementLoadsItsRowsUnderTheAccount(string extension)
+        [InlineData(".csv", "en-GB")]
+        [InlineData(".xlsx", "en-GB")]
+        [InlineData(".xlsx", "en-US")]
+        public void RbblStatementLoadsItsRowsUnderTheAccount(string extension, string culture)
         {
             string path = extension == ".csv" ? WriteCsv(Statement) : WriteXlsx(Statement);
 
-            Dictionary<string, object> result = Load(new RBBL.RBBL(), path);
+            Dictionary<string, object> result = Load(new RBBL.RBBL(), path, culture);
 
             Assert.Equal(StatementRows, Rows());
             Assert.Equal(new object[] { "12345", "12345", "Checking", "USD", 800m, 1 }, Assert.Single(Accounts().Rows.Cast<DataRow>()).ItemArray);
@@ -83,6 +84,18 @@ namespace ImportPlugins.Tests
             Assert.Equal("12345", Assert.Single(Accounts().Rows.Cast<DataRow>())[0]);
             Assert.Equal("12345", result["accountNumber"]);
             Assert.Matches(@"^Errors loading file\.: [^\n]+ \(1\)\r\n$", Assert.Single(messages));
+        }
+
+        [Fact]
+        public void RbblPeriodThatDoesNotParseGivesWayToTheRowsDates()
+        {
+            string path = WriteCsv(Statement.Select(row => row[0] as string == "12345" ? new object[] { "12345", "JOHN", null, null, "March 2024" } : row).ToArray());
+
+            Dictionary<string, object> result = Load(new RBBL.RBBL(), path);
+
+            Assert.Equal(StatementRows, Rows());
+            Assert.Equal(new DateTime(2024, 3, 5), result["startDate"]);
+            Assert.Equal(new DateTime(2024, 3, 15), result["endDate"]);
         }
 
         [Fact]
@@ -144,13 +157,13 @@ namespace ImportPlugins.Tests
         }
 
         /// <summary>
-        /// Calls LoadFile with the host's args under a day-first culture and answers its dialogs:
-        /// the file dialog gets the picked path, or is cancelled when it is null, and each message
-        /// box is noted as "caption: text" and closed.
+        /// Calls LoadFile with the host's args under the given culture, day first unless told, and
+        /// answers its dialogs: the file dialog gets the picked path, or is cancelled when it is
+        /// null, and each message box is noted as "caption: text" and closed.
         /// </summary>
-        private Dictionary<string, object> Load(IBasicInterface plugin, string picked)
+        private Dictionary<string, object> Load(IBasicInterface plugin, string picked, string culture = "en-GB")
         {
-            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-GB");
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             messages.Clear();
             var answered = new HashSet<Form>();
             using (var timer = new System.Windows.Forms.Timer { Interval = 50 })

@@ -110,7 +110,7 @@ namespace RBBL
                                 // this part.
                                 if (dateRange.Length == 2 &&
                                     DateTime.TryParseExact(dateRange[0].Trim(), dateFormats, CultureInfo.CurrentUICulture, DateTimeStyles.None, out DateTime stmtStart) &&
-                                    DateTime.TryParseExact(dateRange[1].Trim(), dateFormats, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime stmtEnd))
+                                    DateTime.TryParseExact(dateRange[1].Trim(), dateFormats, CultureInfo.CurrentUICulture, DateTimeStyles.None, out DateTime stmtEnd))
                                 {
                                     statementDates.Add(stmtStart);
                                     statementDates.Add(stmtEnd);
@@ -210,7 +210,7 @@ namespace RBBL
             else if (filePath.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
             {
                 // Read Excel file
-                var result = NoDriverExcel(filePath);
+                var result = NoDriverExcel(filePath, dateFormats);
                 if (result.Success && result.Rows.Count > 0)
                 {
                     DateTime transDate = DateTime.MinValue;
@@ -356,7 +356,13 @@ namespace RBBL
             }
 
             // The statement start and end come from the first and last entries in statementDates,
-            // which holds the start and end of each period that parsed.
+            // which holds the start and end of each period that parsed. When no period parsed, the
+            // earliest and latest transaction dates stand in.
+            if (statementDates.Count == 0)
+            {
+                statementDates.Add(Conversions.ToDate(table.Compute("MIN(Date)", "")));
+                statementDates.Add(Conversions.ToDate(table.Compute("MAX(Date)", "")));
+            }
             return new Dictionary<string, object>
             {
                 { "startDate", statementDates.First() },
@@ -386,7 +392,7 @@ namespace RBBL
         }
 
         // Read Excel file using just ZIP and XML functionality.  No drivers required.
-        private (bool Success, List<string[]> Rows, string Account, string Message) NoDriverExcel(string filePath)
+        private (bool Success, List<string[]> Rows, string Account, string Message) NoDriverExcel(string filePath, string[] dateFormats)
         {
             // Any failure while opening or parsing the workbook is returned as a message, not
             // thrown.
@@ -503,9 +509,9 @@ namespace RBBL
                                 {
                                     if (double.TryParse(value, out double oaDate))
                                     {
-                                        // The serial number is turned into a short date in the
-                                        // current culture, so that dateFormats can parse it later.
-                                        value = DateTime.FromOADate(oaDate).ToShortDateString();
+                                        // The serial number is written in the first of dateFormats,
+                                        // so that dateFormats can parse it later in any culture.
+                                        value = DateTime.FromOADate(oaDate).ToString(dateFormats[0], CultureInfo.CurrentUICulture);
                                     }
                                 }
 
