@@ -8,7 +8,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
 
@@ -25,13 +24,13 @@ namespace CharlesSchwab
             string defAcc = Conversions.ToString(args["defAccount"]);
             ToolStripStatusLabel progress = (ToolStripStatusLabel)args["progress"];
             Dictionary<DateTime, int> transactionCount = new Dictionary<DateTime, int>();
-            DataTable dataTable1= (DataTable)args["payeeTable"];
+            DataTable payeeTable = (DataTable)args["payeeTable"];
             // Both tables are cleared first, so every load replaces earlier results rather than
             // appending to them.
             dataTable.Rows.Clear();
             accTable.Rows.Clear();
             Dictionary<string, int> errorList = new Dictionary<string, int>();
-            string[] array;
+            string[] fields;
             DateTime result = DateTime.MinValue;
             DataRow dataRow = null;
             using (TextFieldParser textFieldParser = new TextFieldParser(filePath, Encoding.GetEncoding(1252)))
@@ -44,11 +43,11 @@ namespace CharlesSchwab
                     {
                         // A line that throws after NewRow is never added, because Rows.Add is the
                         // last step.
-                        array = textFieldParser.ReadFields();
+                        fields = textFieldParser.ReadFields();
                         // Only lines whose first field is a date in M/d/yyyy or MM/dd/yyyy form
                         // become rows. Header, blank and summary lines are skipped silently and
                         // never count as errors.
-                        if(DateTime.TryParseExact(array[0], new string[2]
+                        if(DateTime.TryParseExact(fields[0], new string[2]
                         {
                         "MM/dd/yyyy",
                         "M/d/yyyy"
@@ -58,12 +57,7 @@ namespace CharlesSchwab
                             // of this file.
                             if(transactionCount.ContainsKey(result))
                             {
-                                Dictionary<DateTime, int> dictionary;
-                                Dictionary<DateTime, int> dictionary2 = (dictionary = transactionCount);
-                                DateTime key;
-                                DateTime key2 = (key = result);
-                                int num = dictionary[key];
-                                dictionary2[key2] = num + 1;
+                                transactionCount[result]++;
                             }
                             else
                             {
@@ -76,51 +70,49 @@ namespace CharlesSchwab
                             // FITID20240307002. Ids depend on file order, so reordering rows
                             // changes them.
                             dataRow["FITID"] = string.Format("FITID{0}{1:D3}", Strings.Format(result, "yyyyMMdd"), transactionCount[result]);
-                            dataRow["Memo"] = array[4];
-                            if(!string.IsNullOrEmpty(array[3].Trim()))
+                            dataRow["Memo"] = fields[4];
+                            if(!string.IsNullOrEmpty(fields[3].Trim()))
                             {
-                                dataRow["Reference"] = array[3];
+                                dataRow["Reference"] = fields[3];
                             }
                             // Column 5 is tested first, so when both amount columns are filled the
                             // deposit column is ignored. When both are empty the row is still
                             // added, with no Amount and no TRNTYPE.
-                            if(!string.IsNullOrEmpty(array[5]))
+                            if(!string.IsNullOrEmpty(fields[5]))
                             {
-                                decimal.Parse(array[5].Trim(), NumberStyles.Any, new CultureInfo("en-US"));
                                 // Column 5 holds withdrawals as positive figures, so the value is
                                 // negated. "$1,234.50" parses under en-US with NumberStyles.Any
                                 // and is stored as -1234.50.
-                                dataRow["Amount"] = decimal.Multiply(decimal.Parse(array[5].Trim(), NumberStyles.Any, new CultureInfo("en-US")), decimal.MinusOne);
+                                dataRow["Amount"] = decimal.Multiply(decimal.Parse(fields[5].Trim(), NumberStyles.Any, new CultureInfo("en-US")), decimal.MinusOne);
                                 // A non-blank check number in column 3 makes the row a CHECK
                                 // whatever its direction. Otherwise withdrawals are DEBIT and
                                 // deposits CREDIT.
-                                dataRow["TRNTYPE"] = (string.IsNullOrEmpty(array[3].Trim()) ? "DEBIT" : "CHECK");
-                                if(!string.IsNullOrEmpty(array[4].Trim()))
+                                dataRow["TRNTYPE"] = (string.IsNullOrEmpty(fields[3].Trim()) ? "DEBIT" : "CHECK");
+                                if(!string.IsNullOrEmpty(fields[4].Trim()))
                                 {
                                     // Payee is the trimmed memo cut to at most 32 characters, and
                                     // it is set only for withdrawals.
-                                    dataRow["Payee"] = Strings.Left(array[4].Trim(), 32);
+                                    dataRow["Payee"] = Strings.Left(fields[4].Trim(), 32);
                                 }
                             }
-                            else if(!string.IsNullOrEmpty(array[6]))
+                            else if(!string.IsNullOrEmpty(fields[6]))
                             {
-                                dataRow["Amount"] = decimal.Parse(array[6].Trim(), NumberStyles.Any, new CultureInfo("en-US"));
-                                dataRow["TRNTYPE"] = (string.IsNullOrEmpty(array[3].Trim()) ? "CREDIT" : "CHECK");
+                                dataRow["Amount"] = decimal.Parse(fields[6].Trim(), NumberStyles.Any, new CultureInfo("en-US"));
+                                dataRow["TRNTYPE"] = (string.IsNullOrEmpty(fields[3].Trim()) ? "CREDIT" : "CHECK");
                             }
                             dataTable.Rows.Add(dataRow);
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex2);
-                        Exception ex3 = ex2;
-                        if (errorList.ContainsKey(ex3.Message))
+                        ProjectData.SetProjectError(ex);
+                        if (errorList.ContainsKey(ex.Message))
                         {
-                            errorList[ex3.Message]++;
+                            errorList[ex.Message]++;
                         }
                         else
                         {
-                            errorList.Add(ex3.Message, 1);
+                            errorList.Add(ex.Message, 1);
                         }
                         ProjectData.ClearProjectError();
                     }
@@ -152,19 +144,19 @@ namespace CharlesSchwab
             // Asterisk.
             if(errorList.Count > 0)
             {
-                StringBuilder stringBuilder2 = new StringBuilder();
+                StringBuilder stringBuilder = new StringBuilder();
                 Array.ForEach(errorList.Keys.ToArray(), delegate (string x)
                 {
-                    stringBuilder2.Append(x + " (" + Conversions.ToString(errorList[x]) + ")\r\n");
+                    stringBuilder.Append(x + " (" + Conversions.ToString(errorList[x]) + ")\r\n");
                 });
-                MessageBox.Show(stringBuilder2.ToString(), "Errors loading file.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                stringBuilder2.Length = 0;
+                MessageBox.Show(stringBuilder.ToString(), "Errors loading file.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                stringBuilder.Length = 0;
             }
-            // Column index 1 is read as the date. list is never empty here because the zero-row
+            // Column index 1 is read as the date. dates is never empty here because the zero-row
             // case returned above, so First and Last give the statement range.
-            List<DateTime> list = dataTable.Rows.Cast<object>().Select(delegate (object x)
+            List<DateTime> dates = dataTable.Rows.Cast<DataRow>().Select(delegate (DataRow x)
             {
-                return Conversions.ToDate(((DataRow)x)[1]);
+                return Conversions.ToDate(x[1]);
             }).OrderBy(delegate (DateTime q)
             {
                 return q;
@@ -172,23 +164,23 @@ namespace CharlesSchwab
                 .ToList();
             // Counts distinct non-null Currency values. Nothing in this loader sets Currency, so
             // multiCurrency is true only if the table fills that column another way.
-            string[] source = dataTable.Rows.Cast<object>().Where(delegate (object x)
+            string[] currencies = dataTable.Rows.Cast<DataRow>().Where(delegate (DataRow x)
             {
-                return !Information.IsDBNull(RuntimeHelpers.GetObjectValue(((DataRow)x)["Currency"]));
-            }).Select(delegate (object x)
+                return !Information.IsDBNull(x["Currency"]);
+            }).Select(delegate (DataRow x)
             {
-                return Conversions.ToString(((DataRow)x)["Currency"]);
+                return Conversions.ToString(x["Currency"]);
             }).ToList()
                 .Distinct().ToArray();
             return new Dictionary<string, object>
             {
                 {
                     "startDate",
-                    list.First()
+                    dates.First()
                 },
                 {
                     "endDate",
-                    list.Last()
+                    dates.Last()
                 },
 
                 {
@@ -197,7 +189,7 @@ namespace CharlesSchwab
                 },
                 {
                     "multiCurrency",
-                    source.Count() > 1
+                    currencies.Count() > 1
                 },
                 {
                     "priCur",
