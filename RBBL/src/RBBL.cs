@@ -38,12 +38,11 @@ namespace RBBL
             // that code changes.
             string filePath = Conversions.ToString(args["filePath"]);
 
-            OpenFileDialog inputFileDialog = new OpenFileDialog
+            using (OpenFileDialog ofd = new OpenFileDialog
             {
                 Filter = "Excel Files|*.xlsx|CSV Files|*.csv",
                 Title = "Select RBBL (BB) Statement"
-            };
-            using (OpenFileDialog ofd = inputFileDialog)
+            })
             {
                 if (ofd.ShowDialog() == DialogResult.OK)
                 {
@@ -170,10 +169,9 @@ namespace RBBL
                                             }
                                         }
                                     }
-                                    catch (Exception exception)
+                                    catch (Exception ex)
                                     {
-                                        ProjectData.SetProjectError(exception);
-                                        Exception ex = exception;
+                                        ProjectData.SetProjectError(ex);
                                         if (errors.ContainsKey(ex.Message))
                                         {
                                             errors[ex.Message]++;
@@ -187,13 +185,12 @@ namespace RBBL
                                 }
                             }
                         }
-                        catch (Exception exception)
+                        catch (Exception ex)
                         {
                             // Failures are grouped by message with a count, so one repeated fault
                             // shows up once, as in "Input string was not in a correct format.
                             // (12)".
-                            ProjectData.SetProjectError(exception);
-                            Exception ex = exception;
+                            ProjectData.SetProjectError(ex);
                             if (errors.ContainsKey(ex.Message))
                             {
                                 errors[ex.Message]++;
@@ -277,10 +274,9 @@ namespace RBBL
                                 }
                             }
                         }
-                        catch (Exception exception)
+                        catch (Exception ex)
                         {
-                            ProjectData.SetProjectError(exception);
-                            Exception ex = exception;
+                            ProjectData.SetProjectError(ex);
                             if (errors.ContainsKey(ex.Message))
                             {
                                 errors[ex.Message]++;
@@ -327,17 +323,16 @@ namespace RBBL
                 row.ItemArray = new object[] { defAccount, defAccount, "Checking", currency, balAmount, 1 };
                 accounts.Rows.Add(row);
             }
-            catch (Exception exception3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(exception3);
-                Exception ex2 = exception3;
-                if (errors.ContainsKey(ex2.Message))
+                ProjectData.SetProjectError(ex);
+                if (errors.ContainsKey(ex.Message))
                 {
-                    errors[ex2.Message]++;
+                    errors[ex.Message]++;
                 }
                 else
                 {
-                    errors.Add(ex2.Message, 1);
+                    errors.Add(ex.Message, 1);
                 }
                 ProjectData.ClearProjectError();
             }
