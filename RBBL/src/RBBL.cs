@@ -64,7 +64,7 @@ namespace RBBL
 
             // With "Default" or an empty setting, both day/month/year forms are tried, so
             // "5/3/2024" and "05/3/2024" both parse.
-            string[] dateFormats = Operators.CompareString(Conversions.ToString(args["dateFormat"]), "Default", false) == 0 || string.IsNullOrEmpty(Conversions.ToString(args["dateFormat"])) ?
+            string[] dateFormats = Conversions.ToString(args["dateFormat"]) == "Default" || string.IsNullOrEmpty(Conversions.ToString(args["dateFormat"])) ?
                                     new string[] { "d/M/yyyy", "dd/M/yyyy" } : new string[] { Conversions.ToString(args["dateFormat"]) };
             // Both tables are emptied first, so one load never mixes in rows from an earlier file.
             table.Rows.Clear();
@@ -226,7 +226,7 @@ namespace RBBL
 
                             // This consumes the account row right after the header. It runs only
                             // while the marker is set, because defAccount is replaced here.
-                            if (Operators.CompareString(defAccount, "HOLDING", false) == 0)
+                            if (defAccount == "HOLDING")
                             {
                                 defAccount = fields[0].Trim();
                                 var dateRange = fields[4].Trim().Split(new[] { '-' });
@@ -410,7 +410,7 @@ namespace RBBL
                             // An xf's position in cellXfs is its style index. It is keyed as a
                             // string so that a cell's "s" attribute can be looked up directly.
                             var xfs = ((XmlElement)cellXfs[0]).GetElementsByTagName("xf");
-                            for (int i = 0; i <= xfs.Count - 1; i++)
+                            for (int i = 0; i < xfs.Count; i++)
                             {
                                 if (int.TryParse(((XmlElement)xfs[i]).GetAttribute("numFmtId"), out int numFmtId))
                                 {
@@ -547,7 +547,7 @@ namespace RBBL
             {
                 // This works in base 26 with A=1. For example, "AB" gives 1*26+2 = 28, which the
                 // return line turns into 27.
-                colIndex = colIndex * 26 + ((int)c - 65 + 1);
+                colIndex = colIndex * 26 + (c - 'A' + 1);
             }
             return colIndex - 1; // 0-based
         }
